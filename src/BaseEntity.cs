@@ -1,0 +1,39 @@
+namespace Lib.MetadataClient
+{
+using System;
+
+	public class BaseEntity
+	{
+		public Guid Guid { get; set; }
+
+		public long Id { get; set; }
+
+		public string AppId { get; set; }
+
+		public long LastModifiedTime { get; set; }
+
+		public long CreateTime { get; set; }
+
+		public string Tag { get; set; }
+
+		public string TypeName { get; set; }
+
+		public long Index { get; set; }
+
+		public BaseEntity()
+		{
+			Guid = Guid.NewGuid();
+			long ticks;
+			// CreateTime and LastModifiedTime start from one read of the local clock, so a new
+			// entity has both equal.
+			CreateTime = ticks = DateTime.Now.Ticks;
+			LastModifiedTime = ticks;
+		}
+	}
+
+	public delegate void ConnectedDelegate(bool isConnected);
+
+	public delegate void NotifyVersionDelegate(string version);
+
+	public delegate void ForwardMessageDelegate(string message);
+}
