@@ -194,9 +194,11 @@ using Lib.Serialize;
 
 				foreach (KeyValuePair<string, Type> type in _metadataTypes)
 				{
-					// Requests are not awaited, and the method always returns false.
+					// Requests are not awaited: true means every request went out.
 					m_MetadataClient.RequestServer("GetAllMetadata", type.Key);
 				}
+
+				return true;
 			}
 			catch (Exception exception)
 			{
