@@ -98,7 +98,7 @@ using Lib.Serialize;
 		{
 			lock (_lockers)
 			{
-				if (_lockers.TryGetValue(resource, out var held) && held.Holder != Context.ConnectionId && held.Until > DateTime.UtcNow) return new Result();
+				if (_lockers.TryGetValue(resource, out (string Holder, DateTime Until) held) && held.Holder != Context.ConnectionId && held.Until > DateTime.UtcNow) return new Result();
 				_lockers[resource] = (Context.ConnectionId, DateTime.UtcNow + LockerLease);
 				return new Result { Status = true, Data = Context.ConnectionId };
 			}
@@ -118,7 +118,7 @@ using Lib.Serialize;
 		{
 			lock (_lockers)
 			{
-				if (!_lockers.TryGetValue(resource, out var held) || held.Holder != Context.ConnectionId) return new Result();
+				if (!_lockers.TryGetValue(resource, out (string Holder, DateTime Until) held) || held.Holder != Context.ConnectionId) return new Result();
 				if (renew) _lockers[resource] = (held.Holder, DateTime.UtcNow + LockerLease);
 				else _lockers.Remove(resource);
 				return new Result { Status = true, Data = held.Holder };
