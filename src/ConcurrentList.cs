@@ -20,6 +20,11 @@ using System.Collections.Generic;
 			lock (m_List) return m_List.Remove(item);
 		}
 
+		public void Clear()
+		{
+			lock (m_List) m_List.Clear();
+		}
+
 		public TResult ConcurrentFunc<TResult>(Func<List<T>, TResult> func)
 		{
 			lock (m_List) return func(m_List);

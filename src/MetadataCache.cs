@@ -66,8 +66,8 @@ using Lib.Serialize;
 					m_MetadataClient = new MetadataClient(ServerIP, LogName);
 				}
 
-				// The handler is added on every call, so repeated Init on a reused client adds it
-				// again and it then fires more than once.
+				// Removed first so that a reused client holds the handler once.
+				m_MetadataClient.OnConnectChange -= M_MetadataClientOnOnConnectChange;
 				m_MetadataClient.OnConnectChange += M_MetadataClientOnOnConnectChange;
 				m_MetadataClient.InitClient(ServiceBack);
 				// Start retries every 5 seconds until it connects, so it runs off the caller's
@@ -188,14 +188,15 @@ using Lib.Serialize;
 		{
 			try
 			{
-				// Only the entity map is cleared; per-table order lists keep their Guids until
-				// removals arrive.
+				// The order lists are cleared with the entity map, as the dumps refill both.
 				_metaEnties.Clear();
+				foreach (ConcurrentList<Guid> list in _typesOrder.Values) list.Clear();
 
 				foreach (KeyValuePair<string, Type> type in _metadataTypes)
 				{
-					// Requests are not awaited: true means every request went out.
-					m_MetadataClient.RequestServer("GetAllMetadata", type.Key);
+					// Requests are not awaited: true means every request was started, and a failed one
+					// is logged.
+					m_MetadataClient.RequestServer("GetAllMetadata", type.Key).ContinueWith(task => Logger.Error(LogName, "ResetData error", task.Exception), TaskContinuationOptions.OnlyOnFaulted);
 				}
 
 				return true;

@@ -33,7 +33,7 @@ using Lib.Serialize;
 			LogName = logName;
 		}
 
-		public bool IsConnected => connection.State == HubConnectionState.Connected;
+		public bool IsConnected => connection?.State == HubConnectionState.Connected;
 		public string LogName { get; set; }
 		public string ServerIp { get; set; }
 
@@ -66,6 +66,7 @@ using Lib.Serialize;
 			catch (Exception exception)
 			{
 				Logger.Error(LogName, ServerIp + ", Init _client to face some error. " + exception.Message);
+				throw;
 			}
 		}
 
@@ -144,8 +145,6 @@ using Lib.Serialize;
 
 		public async Task<Result> RequestServer(string cmd, MetadataEntry data, string tableName)
 		{
-			// IsConnected reads connection.State, so a null connection throws here before the null
-			// check below.
 			if (!IsConnected)
 			{
 				Logger.Info(LogName, $"RequestServer error, didn't connect the server!!!");
