@@ -23,7 +23,7 @@ using Lib.Serialize;
 		/// entry type name.
 		/// </summary>
 		private readonly ConcurrentDictionary<string, ConcurrentList<Guid>> _typesOrder = new ConcurrentDictionary<string, ConcurrentList<Guid>>();
-		private readonly ConcurrentDictionary<Guid, BaseEntity> _metaEnties = new ConcurrentDictionary<Guid, BaseEntity>();
+		private readonly ConcurrentDictionary<Guid, BaseEntity> _metaEntities = new ConcurrentDictionary<Guid, BaseEntity>();
 
 		/// <summary>
 		/// Change events are queued by the notify handlers and delivered in batches by the
@@ -154,7 +154,7 @@ using Lib.Serialize;
 		{
 			if (id == Guid.Empty) return null;
 			// Yields null when the stored entity is not a T.
-			if (_metaEnties.TryGetValue(id, out BaseEntity result)) return result as T;
+			if (_metaEntities.TryGetValue(id, out BaseEntity result)) return result as T;
 			return null;
 		}
 
@@ -189,7 +189,7 @@ using Lib.Serialize;
 			try
 			{
 				// The order lists are cleared with the entity map, as the dumps refill both.
-				_metaEnties.Clear();
+				_metaEntities.Clear();
 				foreach (ConcurrentList<Guid> list in _typesOrder.Values) list.Clear();
 
 				foreach (KeyValuePair<string, Type> type in _metadataTypes)
@@ -231,7 +231,7 @@ using Lib.Serialize;
 
 				// An add is refused for a Guid already cached; the cache is filled only when the
 				// server echoes the change back.
-				if (!_metaEnties.ContainsKey(entity.Guid))
+				if (!_metaEntities.ContainsKey(entity.Guid))
 				{
 					Result result = await m_MetadataClient.RequestServer("Add", mse, mse.Type);
 					// Null result means not connected; it falls through to false.
@@ -269,7 +269,7 @@ using Lib.Serialize;
 				};
 
 				// Update is sent only for Guids already cached.
-				if (_metaEnties.ContainsKey(entity.Guid))
+				if (_metaEntities.ContainsKey(entity.Guid))
 				{
 					Result result = await m_MetadataClient.RequestServer("Update", mse, mse.Type);
 					if (result != null) return result.Status;
@@ -293,7 +293,7 @@ using Lib.Serialize;
 			{
 				if (guid == Guid.Empty) return false;
 
-				if (_metaEnties.TryGetValue(guid, out BaseEntity entity))
+				if (_metaEntities.TryGetValue(guid, out BaseEntity entity))
 				{
 					Result result = await m_MetadataClient.RequestServer("Delete", guid, entity.TypeName);
 					if (result != null) return result.Status;
@@ -309,7 +309,7 @@ using Lib.Serialize;
 
 		public bool Exist(Guid id)
 		{
-			return _metaEnties.ContainsKey(id);
+			return _metaEntities.ContainsKey(id);
 		}
 
 		public async Task<string> GetLocker(string resource)
@@ -448,7 +448,7 @@ using Lib.Serialize;
 
 						// Adds or overwrites; a RemoteOpen for a known Guid replaces the cached
 						// instance.
-						_metaEnties.AddOrUpdate(receivedEntity.Guid, receivedEntity, (_, _) =>
+						_metaEntities.AddOrUpdate(receivedEntity.Guid, receivedEntity, (_, _) =>
 						{
 							return receivedEntity;
 						});
@@ -488,21 +488,21 @@ using Lib.Serialize;
 				{
 					Delete(entry.Guid);
 				}
-				else if (_metaEnties.ContainsKey(entry.Guid))
+				else if (_metaEntities.ContainsKey(entry.Guid))
 				{
 					if (_metadataTypes.ContainsKey(entry.Type))
 					{
-						BaseEntity newEntuty = (BaseEntity)Serialize.ToObject(entry.Content, _metadataTypes[entry.Type]);
-						if (newEntuty != null)
+						BaseEntity newEntity = (BaseEntity)Serialize.ToObject(entry.Content, _metadataTypes[entry.Type]);
+						if (newEntity != null)
 						{
-							_metaEnties.TryGetValue(newEntuty.Guid, out BaseEntity oldEntity);
+							_metaEntities.TryGetValue(newEntity.Guid, out BaseEntity oldEntity);
 							// The compare-and-swap fails if another thread replaced the entity in
 							// between; no event is raised in that case.
-							if (_metaEnties.TryUpdate(newEntuty.Guid, newEntuty, oldEntity))
+							if (_metaEntities.TryUpdate(newEntity.Guid, newEntity, oldEntity))
 							{
 								m_ModifiedElement.Enqueue(new EventUpdateArg
 								{
-									Object = newEntuty,
+									Object = newEntity,
 									TableName = tableName,
 								});
 
@@ -524,7 +524,7 @@ using Lib.Serialize;
 
 		internal void RemoveItem(Guid key, string tableName)
 		{
-			if (_metaEnties.TryRemove(key, out BaseEntity entity))
+			if (_metaEntities.TryRemove(key, out BaseEntity entity))
 			{
 				m_ModifiedElement.Enqueue(new EventDeletedArg
 				{
@@ -604,7 +604,7 @@ using Lib.Serialize;
 					// Wakes the delivery loop so it sees disposedValue and exits without waiting
 					// out the timeout.
 					m_SendEventAutoResetEvent?.Set();
-					_metaEnties?.Clear();
+					_metaEntities?.Clear();
 					_metadataTypes?.Clear();
 					_typesOrder?.Clear();
 					m_MetadataClient?.Dispose();
