@@ -83,49 +83,49 @@ using Lib.Serialize;
 			return false;
 		}
 
-		private void M_MetadataClientOnOnConnectChange(bool isconnected)
+		private void M_MetadataClientOnOnConnectChange(bool isConnected)
 		{
 			// Tables are reopened on each reconnect so the server resumes notifications for every
 			// registered type.
-			if (isconnected) OpenOrCreateTablesOnServerSide();
-			ConnectedChanged?.Invoke(isconnected);
+			if (isConnected) OpenOrCreateTablesOnServerSide();
+			ConnectedChanged?.Invoke(isConnected);
 		}
 
-		private void ServiceBack(NotifyCmd arg1, string arg2)
+		private void ServiceBack(NotifyCmd cmd, string data)
 		{
 			try
 			{
-				switch (arg1)
+				switch (cmd)
 				{
 					case NotifyCmd.RemoteAdd:
 						// Every command except RemoteEndDum and GetDBTaskWork carries a serialized
-						// NotifyData; the others pass arg2 through raw.
-						NotifyData dataAdd = Serialize.ToObject<NotifyData>(arg2);
+						// NotifyData; the others pass data through raw.
+						NotifyData dataAdd = Serialize.ToObject<NotifyData>(data);
 						AddItem(dataAdd.MetadataEntry, dataAdd.TableName);
 						break;
 					case NotifyCmd.RemoteEndDum:
-						End(arg2);
+						End(data);
 						break;
 					case NotifyCmd.RemoteDelete:
-						NotifyData dataDel = Serialize.ToObject<NotifyData>(arg2);
+						NotifyData dataDel = Serialize.ToObject<NotifyData>(data);
 						RemoveItem(dataDel.Guid, dataDel.TableName);
 						break;
 					case NotifyCmd.RemoteUpdate:
-						NotifyData dataUpdate = Serialize.ToObject<NotifyData>(arg2);
+						NotifyData dataUpdate = Serialize.ToObject<NotifyData>(data);
 						UpdateItem(dataUpdate.MetadataEntry, dataUpdate.TableName);
 						break;
 					case NotifyCmd.RemoteOpen:
-						NotifyData dataOpen = Serialize.ToObject<NotifyData>(arg2);
+						NotifyData dataOpen = Serialize.ToObject<NotifyData>(data);
 						AddItem(dataOpen.MetadataEntry, dataOpen.TableName);
 						break;
 					case NotifyCmd.GetDBTaskWork:
-						ForwardMessage(arg2);
+						ForwardMessage(data);
 						break;
 				}
 			}
 			catch (Exception exception)
 			{
-				Logger.Error(LogName, $"ServiceBack error. arg1: {arg1}, arg2: {arg2}", exception);
+				Logger.Error(LogName, $"ServiceBack error. cmd: {cmd}, data: {data}", exception);
 			}
 		}
 
@@ -216,7 +216,7 @@ using Lib.Serialize;
 				// The modification time is stamped before serializing so Content and the entry
 				// header agree.
 				entity.LastModifiedTime = DateTime.Now.Ticks;
-				MetadataEntry mse = new MetadataEntry
+				MetadataEntry entry = new MetadataEntry
 				{
 					Guid = entity.Guid,
 
@@ -233,7 +233,7 @@ using Lib.Serialize;
 				// server echoes the change back.
 				if (!_metaEntities.ContainsKey(entity.Guid))
 				{
-					Result result = await m_MetadataClient.RequestServer("Add", mse, mse.Type);
+					Result result = await m_MetadataClient.RequestServer("Add", entry, entry.Type);
 					// Null result means not connected; it falls through to false.
 					if (result != null) return result.Status;
 				}
@@ -255,7 +255,7 @@ using Lib.Serialize;
 			try
 			{
 				entity.LastModifiedTime = DateTime.Now.Ticks;
-				MetadataEntry mse = new MetadataEntry
+				MetadataEntry entry = new MetadataEntry
 				{
 					Guid = entity.Guid,
 
@@ -271,7 +271,7 @@ using Lib.Serialize;
 				// Update is sent only for Guids already cached.
 				if (_metaEntities.ContainsKey(entity.Guid))
 				{
-					Result result = await m_MetadataClient.RequestServer("Update", mse, mse.Type);
+					Result result = await m_MetadataClient.RequestServer("Update", entry, entry.Type);
 					if (result != null) return result.Status;
 				}
 				else

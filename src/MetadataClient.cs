@@ -94,7 +94,7 @@ using Lib.Serialize;
 			}
 		}
 
-		private Task ConnectionReconnecting(Exception arg)
+		private Task ConnectionReconnecting(Exception exception)
 		{
 			Logger.Info(LogName, $"IsConnected: {IsConnected}, ConnectionReconnecting.");
 			// Reports false while reconnecting, so hosts see the link as down until Reconnected
@@ -103,14 +103,14 @@ using Lib.Serialize;
 			return Task.CompletedTask;
 		}
 
-		private Task ConnectionOnClosed(Exception arg)
+		private Task ConnectionOnClosed(Exception exception)
 		{
 			Logger.Info(LogName, $"IsConnected: {IsConnected}, ConnectionOnClosed.");
 			OnConnectChange?.Invoke(IsConnected);
 			return Task.CompletedTask;
 		}
 
-		private Task ConnectionReconnected(string arg)
+		private Task ConnectionReconnected(string connectionId)
 		{
 			Logger.Info(LogName, $"IsConnected: {IsConnected}, ConnectionReconnected.");
 			OnConnectChange?.Invoke(IsConnected);
