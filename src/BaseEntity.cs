@@ -23,11 +23,9 @@ using System;
 		public BaseEntity()
 		{
 			Guid = Guid.NewGuid();
-			long ticks;
 			// CreateTime and LastModifiedTime start from one read of the local clock, so a new
 			// entity has both equal.
-			CreateTime = ticks = DateTime.Now.Ticks;
-			LastModifiedTime = ticks;
+			CreateTime = LastModifiedTime = DateTime.Now.Ticks;
 		}
 	}
 

@@ -61,7 +61,7 @@ using Lib.Serialize;
 				connection.Reconnecting += ConnectionReconnecting;
 
 				connection.On("Notify", serviceBack);
-				Logger.Info(LogName, $"InitClient.");
+				Logger.Info(LogName, "InitClient.");
 			}
 			catch (Exception exception)
 			{
@@ -147,7 +147,7 @@ using Lib.Serialize;
 		{
 			if (!IsConnected)
 			{
-				Logger.Info(LogName, $"RequestServer error, didn't connect the server!!!");
+				Logger.Info(LogName, "RequestServer error, didn't connect the server!!!");
 				return null;
 			}
 
@@ -161,7 +161,7 @@ using Lib.Serialize;
 		{
 			if (!IsConnected)
 			{
-				Logger.Info(LogName, $"RequestServer error, didn't connect the server!!!");
+				Logger.Info(LogName, "RequestServer error, didn't connect the server!!!");
 				return null;
 			}
 
@@ -173,7 +173,7 @@ using Lib.Serialize;
 		{
 			if (!IsConnected)
 			{
-				Logger.Info(LogName, $"RequestServer error, didn't connect the server!!!");
+				Logger.Info(LogName, "RequestServer error, didn't connect the server!!!");
 				return null;
 			}
 
@@ -185,7 +185,7 @@ using Lib.Serialize;
 		{
 			if (!IsConnected)
 			{
-				Logger.Info(LogName, $"RequestServer error, didn't connect the server!!!");
+				Logger.Info(LogName, "RequestServer error, didn't connect the server!!!");
 				return null;
 			}
 
